@@ -28,7 +28,7 @@ public sealed class InstallerTests : IDisposable
     public async Task CheckPathTakesTheQuotedExeAsItsFolder()
     {
         MakeGame(folder);
-        var status = await Check("\"" + Path.Combine(folder, "Dexter Stardust.exe") + "\"");
+        var status = await Check("\"" + Path.Combine(folder, Game.ExeName) + "\"");
         Assert.Equal("Não foi possível continuar", status[0]);
         Assert.StartsWith("Esta build não é compatível", status[1]);
     }
@@ -39,7 +39,7 @@ public sealed class InstallerTests : IDisposable
         MakeGame(folder);
         string other = folder + "-other";
         MakeGame(other);
-        using (var game = Process.Start(new ProcessStartInfo(Path.Combine(folder, "Dexter Stardust.exe"), "600") { UseShellExecute = false }))
+        using (var game = Process.Start(new ProcessStartInfo(Path.Combine(folder, Game.ExeName), "600") { UseShellExecute = false }))
         {
             try
             {
