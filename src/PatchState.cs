@@ -1,5 +1,3 @@
-using System.Windows.Forms;
-
 /// <summary>
 /// Members take implicit values 0, 1, 2; reordering them changes these.
 /// </summary>
