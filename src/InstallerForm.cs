@@ -96,7 +96,7 @@ internal sealed partial class InstallerForm : Forms.Form
         // Example: "%USERPROFILE%\Games\Dexter Stardust.exe" becomes the full "...\Games" folder.
         // Any other path is kept as a folder.
         var path = IO.Path.GetFullPath(Environment.ExpandEnvironmentVariables(input.Trim().Trim('"')));
-        return string.Equals(IO.Path.GetFileName(path), "Dexter Stardust.exe", StringComparison.OrdinalIgnoreCase)
+        return string.Equals(IO.Path.GetFileName(path), Game.ExeName, StringComparison.OrdinalIgnoreCase)
             ? IO.Path.GetDirectoryName(path)
             : path;
     }

@@ -95,7 +95,7 @@ internal static class Patch {
     const string PatchedBuild = "11398052";
 
     internal static PatchState Inspect(string folder) {
-        string current; return Inspect(folder, out current);
+        return Inspect(folder, out _);
     }
 
     static PatchState Inspect(string folder, out string current) {
